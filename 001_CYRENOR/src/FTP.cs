@@ -89,9 +89,6 @@ using System.Collections.Generic;
 
      try 
      {
-      // Created before the request, so a failed download still leaves an empty or truncated local
-      // file.
-      FileStream newFile = new FileStream(NameFileLocal, FileMode.Create);
       Error = "";
 
       URI = "ftp://" + Host + ":" + Port.ToString() + "/" + NameFileFTP;
@@ -103,6 +100,8 @@ using System.Collections.Generic;
       
       FtpWebResponse response = (FtpWebResponse)request.GetResponse();
       Stream responseStream = response.GetResponseStream();
+      // Created once the server has answered, so a failed request leaves the local file as it was.
+      FileStream newFile = new FileStream(NameFileLocal, FileMode.Create);
 
       long cl = response.ContentLength;
 
@@ -283,8 +282,8 @@ using System.Collections.Generic;
              f = ParseFileStructFromWindowsStyleRecord(s);
              break;
          }
-         // "." and ".." are left out. A "total 0" line gives an empty Name, which is kept.
-         if(!(f.Name == "." || f.Name == ".."))
+         // "." and "..", and the empty Name of a "total 0" line, are left out.
+         if(!(f.Name == "." || f.Name == ".." || f.Name == ""))
          {
            myListArray.Add(f);
          }
@@ -421,4 +420,18 @@ using System.Collections.Generic;
    {
     get { return Error; }
    }
+ }
+
+ // Формат списка файлов, полученного с сервера
+ public enum FileListStyle { UnixStyle, WindowsStyle, Unknown }
+
+ // Описание файла или каталога из списка сервера
+ public struct FileStruct
+ {
+   public string Flags;
+   public string Owner;
+   public string Group;
+   public bool IsDirectory;
+   public DateTime CreateTime;
+   public string Name;
  }

@@ -87,9 +87,11 @@ public class Mail
           Error = e.Message;
           return false;
         }
-        // Clears the attachment only after a successful send; after a failure it stays on the
-        // message and the next call adds a second one.
-        Message.Attachments.Clear();
+        finally
+        {
+          // The attachment is cleared after every send, so the next one carries only its own.
+          Message.Attachments.Clear();
+        }
         return true;
     }
 

@@ -22,6 +22,8 @@ namespace CryptFile
       string CryptoKey   ="CHANGEME";
       TypeFileSource typeFileSource;
       int    ret_code        =0;
+
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             
       Console.BackgroundColor = ConsoleColor.DarkBlue;
       Console.ForegroundColor = ConsoleColor.White;

@@ -18,10 +18,12 @@ namespace Alfa
             string sLogName = "";
             string pathIn = "";
             string sError = "";
-            string sCryptKey = "ChangeMe";
+            string sCryptKey = "CHANGEME";
 
             Scanner Scan = null;
             MemoryStream Mem = null;
+
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);     // кодировки 1251, 20866
 
             Console.BackgroundColor = ConsoleColor.DarkBlue;
             Console.ForegroundColor = ConsoleColor.White;
