@@ -97,5 +97,25 @@ namespace Alfa.Tests
                 Assert.Contains("started\r\nВнимание! Прекращение выполнения программы по команде CTRL+C", r.Read("t.log"));
             }
         }
+
+        [Fact]
+        public void WaitKeyWaitsAfterAnError()
+        {
+            using (Run r = new Run())
+            {
+                r.Write("t.alfa", "WaitKey(true);\nint i; i = 1 / 0;");
+                ProcessStartInfo Info = new ProcessStartInfo("script", "-qec \"dotnet " + System.AppContext.BaseDirectory + "alfa.dll t.alfa\" /dev/null")
+                                            { WorkingDirectory = r.Dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+                Process p = Process.Start(Info);
+                string sOut = "";
+                for (int c = 0; c >= 0 && !sOut.Contains("Press any key ..."); c = p.StandardOutput.Read()) sOut += (char)c;
+                Assert.Contains("Attempted to divide by zero.", sOut);
+                Assert.False(p.WaitForExit(500));
+                p.StandardInput.Write("x");
+                p.StandardInput.Flush();
+                Assert.True(p.WaitForExit(10000));
+                Assert.Equal(1, p.ExitCode);
+            }
+        }
     }
 }

@@ -128,8 +128,10 @@ namespace Alfa
         {
             if (!IsType()) SynErr("type expected, not \"" + la.val + "\"");
             Get();
-            return (TypeVarValue)(Array.IndexOf(Types, t.val) + 1);
+            return TypeOf(t.val);
         }
+
+        private static TypeVarValue TypeOf(string sType) { return (TypeVarValue)(Array.IndexOf(Types, sType) + 1); }
 
         // Тип массива из типа элемента
         private static TypeVarValue ArrType(TypeVarValue Type) { return Type + (TypeVarValue.RealArr - TypeVarValue.Real); }
@@ -155,7 +157,7 @@ namespace Alfa
                 ProcDecl(Ident(), TypeVar.Func, Ret);
                 return;
             }
-            TypeVarValue Tp = (TypeVarValue)(Array.IndexOf(Types, sType) + 1);
+            TypeVarValue Tp = TypeOf(sType);
             string sName = Ident();
             if (FTop && sType == "proc" && la.val == "(")
             {
