@@ -17,7 +17,7 @@ namespace Alfa.Tests
                 "int ia[3]; real ra[2]; string sa[1], sb[]; bool ba[1]; file fa[1]; server va[1]; comobj oa[1]; proc pa[1]; func qa[1];\n" +
                 "Out(i); Out(r); Out(\"[\" + s + \"]\"); Out(b);\n" +
                 "ia[1] = 1; ia[2] = ia[1] + 1; Out(ia[0] + \" \" + ia[1] + \" \" + ia[2]); Out(Len(ia)); Out(Len(sb));\n" +
-                "sb = sa; sb[0] = \"x\"; Out(sa[0]);"));
+                "sb = sa; sb[0] = \"x\"; Out(sa[0]); oa[0] = o; fa[0] = f; va[0] = v; pa[0] = \"P\"; qa[0] = q;"));
         }
 
         [Fact]

@@ -613,6 +613,7 @@ namespace Alfa
             else
             {
                 ObjVar e = Elem(v, p.Index);
+                e.ValueType = v.ValueType - (TypeVarValue.RealArr - TypeVarValue.Real);     // пустой элемент comobj
                 Assign(ref e, Val);
                 switch (v.ValueType)
                 {
