@@ -56,8 +56,7 @@ namespace Alfa.Tests
         [InlineData("RunProcess(\"/no/such/program\", \"\", \"\", true, 1);", "No such file or directory")]
         public void RefusesBadFilesAndPrograms(string sText, string sError)
         {
-            using (Run r = new Run())
-                Assert.Contains(sError, string.Join("|", r.Alfa(sText).Out));
+            Assert.Contains(sError, Run.Error(sText));
         }
     }
 }

@@ -114,8 +114,7 @@ namespace Alfa.Tests
         [InlineData("int a[]; ScriptRun(\"f\", \"none\", a);", "ScriptOpen was not called")]
         public void RefusesCallsWithoutObject(string sText, string sError)
         {
-            using (Run r = new Run())
-                Assert.Contains(sError, string.Join("|", r.Alfa(sText).Out));
+            Assert.Contains(sError, Run.Error(sText));
         }
 
         public class Counter

@@ -7,7 +7,6 @@ namespace Alfa.Tests
     {
         private static string Out(string sText) { using (Run r = new Run()) return r.Out(sText); }
 
-        private static string Error(string sText) { using (Run r = new Run()) { var Res = r.Alfa(sText); Assert.Equal(1, Res.Code); return Res.Out[Res.Out.Length - 1]; } }
 
         [Fact]
         public void DeclaresEveryTypeAndArrays()
@@ -92,7 +91,7 @@ namespace Alfa.Tests
         [InlineData("server s; s.Color = \"red\";", "unknown field Color")]
         public void RefusesWrongTypesAndCalls(string sText, string sError)
         {
-            Assert.Contains(sError, Error(sText));
+            Assert.Contains(sError, Run.Error(sText));
         }
 
         [Theory]
@@ -103,7 +102,7 @@ namespace Alfa.Tests
         [InlineData("int x; x = 1; /* comment\n*/ x = ;", "(line 2, col 8): Syntax error: unexpected \";\"")]
         public void RefusesBadSyntax(string sText, string sError)
         {
-            Assert.Contains(sError, Error(sText));
+            Assert.Contains(sError, Run.Error(sText));
         }
 
         [Fact]

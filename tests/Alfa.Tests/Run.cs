@@ -46,6 +46,17 @@ namespace Alfa.Tests
             return (r.Code, r.Out.Split('\n').Skip(3).Select(s => s.TrimEnd('\r')).Where(s => s != "").ToArray(), Read("t.log"));
         }
 
+        // Последняя строка вывода скрипта, закончившегося ошибкой
+        public static string Error(string sText)
+        {
+            using (Run r = new Run())
+            {
+                var Res = r.Alfa(sText);
+                Xunit.Assert.Equal(1, Res.Code);
+                return Res.Out[Res.Out.Length - 1];
+            }
+        }
+
         // Вывод скрипта одной строкой через "|"
         public string Out(string sText) { return string.Join("|", Alfa(sText).Out); }
 
