@@ -112,15 +112,17 @@ namespace CryptFile
           Console.WriteLine("Error! " + err.Message);
         Console.WriteLine("");
         Console.WriteLine("Press any key ...");
-        Console.ReadKey();
+        if( !Console.IsInputRedirected )       // without a console there is no key to wait for
+          Console.ReadKey();
         return 1;
       }
     }
     
     static void CreateEncodingFile(String SrcFile, String DestFile)
     {
-      StreamReader sr = new StreamReader(SrcFile, System.Text.Encoding.GetEncoding(1251));
-      StreamWriter sw = new StreamWriter(DestFile, false, System.Text.Encoding.UTF8);
+      // Both are closed after an error too
+      using StreamReader sr = new StreamReader(SrcFile, System.Text.Encoding.GetEncoding(1251));
+      using StreamWriter sw = new StreamWriter(DestFile, false, System.Text.Encoding.UTF8);
 
       String s="";
 
@@ -152,12 +154,12 @@ namespace CryptFile
         // Create encryptor
         ICryptoTransform encryptor = dsp.CreateEncryptor();
 
-        // Create file steams to read and make the encrypted file
-        FileStream fin1 = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);
-        FileStream fout1   = new FileStream(DestinFile, FileMode.Create, FileAccess.Write);
+        // Create file steams to read and make the encrypted file; they are closed after an error too
+        using FileStream fin1 = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);
+        using FileStream fout1   = new FileStream(DestinFile, FileMode.Create, FileAccess.Write);
 
         // Create the crypto stream using a CryptoStreamMode.Write
-        CryptoStream cryptostream = new System.Security.Cryptography.CryptoStream(fout1, encryptor, System.Security.Cryptography.CryptoStreamMode.Write);
+        using CryptoStream cryptostream = new System.Security.Cryptography.CryptoStream(fout1, encryptor, System.Security.Cryptography.CryptoStreamMode.Write);
 
         // Read the file to encrypt
         byte[] data = new byte[fin1.Length];
@@ -180,7 +182,8 @@ namespace CryptFile
         Console.WriteLine("Error! " + err.Message);
         Console.WriteLine("");
         Console.WriteLine("Press any key ...");
-        Console.ReadKey();
+        if( !Console.IsInputRedirected )       // without a console there is no key to wait for
+          Console.ReadKey();
         return false;
       }
     }
@@ -193,20 +196,22 @@ namespace CryptFile
         dsp.Key = Encoding.ASCII.GetBytes(CryptoKey);
         dsp.IV  = dsp.Key;
 
-        // Create file stream to read the encrypted file back
-        FileStream fin2 = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);
+        // Create file stream to read the encrypted file back; the streams are closed after an error too
+        using FileStream fin2 = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);
 
         // Create decryptor
         ICryptoTransform decryptor = dsp.CreateDecryptor();
 
         // Create the crypto stream that transforms the file stream using CryptoStreamMode.Read
-        CryptoStream cs2 = new CryptoStream(fin2, decryptor, CryptoStreamMode.Read);
+        using CryptoStream cs2 = new CryptoStream(fin2, decryptor, CryptoStreamMode.Read);
 
-        // Read the decrypted file from the crypto stream
-        StreamReader reader2 = new StreamReader(cs2);
-        StreamWriter writer2 = new StreamWriter(DestFile);
+        // Read the decrypted file from the crypto stream; the destination is created only after a
+        // whole read, so a wrong key leaves an existing file as it was
+        using StreamReader reader2 = new StreamReader(cs2);
+        string text = reader2.ReadToEnd();
+        using StreamWriter writer2 = new StreamWriter(DestFile);
 
-        writer2.Write(reader2.ReadToEnd());
+        writer2.Write(text);
         writer2.Flush();
         writer2.Close();
         return true;
@@ -216,7 +221,8 @@ namespace CryptFile
         Console.WriteLine("Error! " + err.Message);
         Console.WriteLine("");
         Console.WriteLine("Press any key ...");
-        Console.ReadKey();
+        if( !Console.IsInputRedirected )       // without a console there is no key to wait for
+          Console.ReadKey();
         return false;
       }
     }

@@ -41,6 +41,9 @@ namespace Alfa.Tests
                 Assert.Equal((1, true), Says(r.Exec("CryptFile", "none.alf"), "Not exist file name"));
                 Assert.Equal((1, true), Says(r.Exec("CryptFile", "c.alfa", "short"), "Incorrect length of a CryptoKey: 5"));
                 Assert.False(File.Exists(r.PathOf("c.alfc")));
+                r.Exec("CryptFile", "c.alfa", "Key12345");
+                Assert.Equal((1, true), Says(r.Exec("CryptFile", "c.alfc", "Wrong123"), "Error! Padding is invalid"));
+                Assert.Equal(Src, File.ReadAllText(r.PathOf("c.alfa")));
             }
         }
 
