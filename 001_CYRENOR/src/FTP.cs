@@ -72,6 +72,9 @@ using System.Collections.Generic;
      catch( Exception e )
      {
        Error = e.Message;
+       // Закрытие файла и прерывание запроса после ошибки
+       fs.Close();
+       reqFTP.Abort();
        return false;
      }     
    }
@@ -83,9 +86,10 @@ using System.Collections.Generic;
  //   NameFileLocal - имя локального файла для сохранения
    public bool DownloadFile(string NameFileFTP, string NameFileLocal)
    {
-     FtpWebRequest request;
+     FtpWebRequest request = null;
      string URI = "";
      int bytesRead;
+     FileStream newFile = null;
 
      try 
      {
@@ -101,7 +105,7 @@ using System.Collections.Generic;
       FtpWebResponse response = (FtpWebResponse)request.GetResponse();
       Stream responseStream = response.GetResponseStream();
       // Created once the server has answered, so a failed request leaves the local file as it was.
-      FileStream newFile = new FileStream(NameFileLocal, FileMode.Create);
+      newFile = new FileStream(NameFileLocal, FileMode.Create);
 
       long cl = response.ContentLength;
 
@@ -121,6 +125,9 @@ using System.Collections.Generic;
      catch( Exception e )
      {
        Error = e.Message;
+       // Закрытие файла и прерывание запроса (с его ответом) после ошибки
+       if(newFile != null) newFile.Close();
+       if(request != null) request.Abort();
        return false;
      }
    }
@@ -134,7 +141,7 @@ using System.Collections.Generic;
    public string[] ListDirectory(string PathFTP, bool Details)
    {
      StringBuilder builder = new StringBuilder();
-     FtpWebRequest request;
+     FtpWebRequest request = null;
      string path = "";
      
      try 
@@ -180,6 +187,7 @@ using System.Collections.Generic;
      catch( Exception e )
      {
        Error = e.Message;
+       if(request != null) request.Abort();      // закрытие ответа после ошибки
        string[] buffer = new string[0];
        return buffer;
      }
@@ -191,7 +199,7 @@ using System.Collections.Generic;
    /// </summary>
    public string[] ListNameFile(string PathFTP, bool Files)
    {
-     FtpWebRequest request;
+     FtpWebRequest request = null;
      string[] ret;
      string path = "";
      int rc1 = 0, rc2 = 0;
@@ -252,6 +260,7 @@ using System.Collections.Generic;
      catch( Exception e )
      {
        Error = e.Message;
+       if(request != null) request.Abort();      // закрытие ответа после ошибки
        return new string[0];
      }
    }
@@ -282,7 +291,7 @@ using System.Collections.Generic;
              f = ParseFileStructFromWindowsStyleRecord(s);
              break;
          }
-         // "." and "..", and the empty Name of a "total 0" line, are left out.
+         // "." and "..", and the empty Name of a "total" line, are left out.
          if(!(f.Name == "." || f.Name == ".." || f.Name == ""))
          {
            myListArray.Add(f);
@@ -301,7 +310,7 @@ using System.Collections.Generic;
      {
        FileStruct f = new FileStruct();
        string processstr = Record.Trim();
-       if(processstr.ToLower() == "total 0")
+       if(processstr.ToLower().StartsWith("total "))
        {
          f.Name = "";
          return f;

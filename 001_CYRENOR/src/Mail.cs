@@ -89,8 +89,9 @@ public class Mail
         }
         finally
         {
-          // The attachment is cleared after every send, so the next one carries only its own.
+          // The attachment is cleared and its file closed after every send, so the next one carries only its own.
           Message.Attachments.Clear();
+          Data.Dispose();
         }
         return true;
     }

@@ -38,11 +38,13 @@ namespace Alfa.Tests
             }
         }
 
-        [Fact]
-        public void ListNameFileSkipsTotalLine()
+        [Theory]
+        [InlineData("total 0")]
+        [InlineData("total 12")]
+        public void ListNameFileSkipsTotalLine(string sTotal)
         {
             object List = typeof(FTP).GetMethod("GetList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(new FTP("h", 21, "u", "p"), new object[] { "total 0\n-rw-r--r--   1 u  g   5 Mar  5 14:07 a.txt\n" });
+                .Invoke(new FTP("h", 21, "u", "p"), new object[] { sTotal + "\n-rw-r--r--   1 u  g   5 Mar  5 14:07 a.txt\n" });
             Assert.Equal(new[] { "a.txt" }, ((FileStruct[])List).Select(f => f.Name));
         }
 
@@ -121,6 +123,7 @@ namespace Alfa.Tests
         {
             public int Count { get; set; }
             public string Add(int n) { Count += n; return "count " + Count; }
+            public void Clear() { Count = 0; }
         }
 
         [Fact]
@@ -134,6 +137,8 @@ namespace Alfa.Tests
             Par.Clear();
             ObjVar Count = ComObj.Invoke(ref o, new DescrNameVar(TypeNameVar.Field, "Count"), ref Par, true);
             Assert.Equal((TypeVarValue.Int, (object)7), (Count.ValueType, Count.Obj));
+            ObjVar Empty = ComObj.Invoke(ref o, new DescrNameVar(TypeNameVar.Method, "Clear"), ref Par, true);
+            Assert.Equal((TypeVarValue.None, (object)null), (Empty.ValueType, Empty.Obj));
 
             ObjVar List = new ObjVar { Obj = new[] { "a", "b" } }, Elem = new ObjVar();
             ObjVar Enum = ComObj.Enumerator(ref List);
@@ -144,6 +149,10 @@ namespace Alfa.Tests
             ComObj.Reset(ref Enum);
             Assert.True(ComObj.MoveNext(ref Enum, ref Elem));
             Assert.Equal("a", Elem.Obj);
+            ObjVar Nulls = new ObjVar { Obj = new object[] { null } };
+            Enum = ComObj.Enumerator(ref Nulls);
+            Assert.True(ComObj.MoveNext(ref Enum, ref Elem));
+            Assert.Null(ComObj.Current(ref Enum).Obj);
         }
     }
 }

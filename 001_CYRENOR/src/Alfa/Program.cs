@@ -152,8 +152,8 @@ namespace Alfa
         // Перекодирование файла
         private static void CreateEncodingFile(string SrcFile, string DestFile)
         {
-            StreamReader sr = new StreamReader(SrcFile, Encoding.GetEncoding(1251));
-            StreamWriter sw = new StreamWriter(DestFile, false, Encoding.UTF8);
+            using StreamReader sr = new StreamReader(SrcFile, Encoding.GetEncoding(1251));     // закрываются и после ошибки
+            using StreamWriter sw = new StreamWriter(DestFile, false, Encoding.UTF8);
             string sLine = "";
 
             try
@@ -183,12 +183,12 @@ namespace Alfa
 				desProvider.IV = desProvider.Key;
 
                 // Вызов конструктора FileStream для открытия файла
-                FileStream fileStreamIn = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);
+                using FileStream fileStreamIn = new FileStream(SourceFile, FileMode.Open, FileAccess.Read);     // закрывается и после ошибки
 
                 // Создание DES дешифратора.
                 ICryptoTransform desDecrypt = desProvider.CreateDecryptor();
                 // Создание объекта CryptoStream для чтения через поток
-                CryptoStream cryptStreamIn = new CryptoStream(fileStreamIn, desDecrypt, CryptoStreamMode.Read);
+                using CryptoStream cryptStreamIn = new CryptoStream(fileStreamIn, desDecrypt, CryptoStreamMode.Read);
 
                 // Вывод дешифрованного текста в поток в памяти
                 StreamWriter sw = new StreamWriter(Mem, Encoding.UTF8);

@@ -197,9 +197,11 @@ namespace CYRENOR
             // drawing one more character after that.
             if( FExit ) break;
             // Console.Out is the shared lock with Stop, so moving the cursor and writing cannot
-            // interleave with clearing it.
+            // interleave with clearing it; a Stop that came while the thread waited for the lock
+            // has reset the event, and nothing is drawn.
             lock( Console.Out )
             {
+              if( !StartEvent.WaitOne( 0 ) ) continue;
               Console.SetCursorPosition( Left, Top );
               Console.Write( Symb[i] );
             }
@@ -236,8 +238,8 @@ namespace CYRENOR
 // Остановка потока вывода
     public void Stop()
     {
-      // Reset first so the thread pauses before the character is erased; otherwise it could draw
-      // it again.
+      // Reset first, so the thread, which checks the event under the same lock, draws nothing
+      // after the character is erased.
       StartEvent.Reset();
       lock( Console.Out )
       {

@@ -21,9 +21,13 @@ namespace CYRENOR
 
                 if (Arg != null && Arg != "")
                     Proc.StartInfo.Arguments = Arg;
+                else
+                    Proc.StartInfo.Arguments = "";
 
                 if (WorkDir != null && WorkDir != "")
                     Proc.StartInfo.WorkingDirectory = WorkDir;
+                else
+                    Proc.StartInfo.WorkingDirectory = "";
 
                 // Признак ожидания финиша процесса                            
                 if (WaitExit)
@@ -59,6 +63,7 @@ namespace CYRENOR
                 if (!EventHandled)
                 {
                     Proc.Kill();
+                    Proc.Close();
                     return false;
                 }
                 else

@@ -560,7 +560,7 @@ namespace TableSymb
 													System.Reflection.BindingFlags.InvokeMethod,
 													null, Var.Obj, Par);
 
-				switch (Res.Obj.GetType().Name)
+				switch (Res.Obj?.GetType().Name)		// null (пустое значение) остается None
 				{
 					case "String" :
 						Res.ValueType = TypeVarValue.Str;
@@ -626,7 +626,7 @@ namespace TableSymb
 														System.Reflection.BindingFlags.NonPublic|
 														System.Reflection.BindingFlags.GetProperty,
 														null, EnumVar.Obj, null);
-				ElemVar.tp = ElemVar.Obj.GetType();
+				ElemVar.tp = ElemVar.Obj?.GetType();
 				return true;
 			}
 			else
@@ -661,7 +661,7 @@ namespace TableSymb
 												System.Reflection.BindingFlags.NonPublic|
 												System.Reflection.BindingFlags.GetProperty,
 												null, EnumVar.Obj, null);
-			Res.tp = Res.Obj.GetType();
+			Res.tp = Res.Obj?.GetType();
 			return Res;
 		}
 
