@@ -107,8 +107,6 @@ using System.Collections.Generic;
       // Created once the server has answered, so a failed request leaves the local file as it was.
       newFile = new FileStream(NameFileLocal, FileMode.Create);
 
-      long cl = response.ContentLength;
-
       int bufferSize = 2048;
       byte[] buffer = new byte[bufferSize];
       bytesRead = responseStream.Read(buffer, 0, bufferSize);
@@ -180,16 +178,14 @@ using System.Collections.Generic;
        }
        else
        {
-        string[] ret = new string[0];
-        return ret;
+        return new string[0];
        }
      }
      catch( Exception e )
      {
        Error = e.Message;
        if(request != null) request.Abort();      // закрытие ответа после ошибки
-       string[] buffer = new string[0];
-       return buffer;
+       return new string[0];
      }
 
    }
@@ -202,7 +198,7 @@ using System.Collections.Generic;
      FtpWebRequest request = null;
      string[] ret;
      string path = "";
-     int rc1 = 0, rc2 = 0;
+     int dirCount = 0, fileCount = 0;
      
      try 
      {
@@ -228,20 +224,20 @@ using System.Collections.Generic;
        FileStruct[] fs = GetList(FileList);
        foreach (FileStruct f in fs)
        {
-         if(f.IsDirectory) rc1++;
-         else rc2++;
+         if(f.IsDirectory) dirCount++;
+         else fileCount++;
        }
        // The counts come first so that the result array has exactly the right size, and can be
        // returned empty.
        if(Files)
        {
-        ret = new string[rc2];
-        if(rc2 == 0) return ret;
+        ret = new string[fileCount];
+        if(fileCount == 0) return ret;
        }
        else
        {
-        ret = new string[rc1];
-        if(rc1 == 0) return ret;
+        ret = new string[dirCount];
+        if(dirCount == 0) return ret;
        }
        int j = 0;
        for (int i = 0; i < fs.Length; i++)
