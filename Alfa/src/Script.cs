@@ -81,7 +81,7 @@ public class Script
 // из файла (.js или .vbs)
   public Script(string NameFile)
   {
-    string buffer = "", lpszScript = "", strErr = "";
+    string language = "", lpszScript = "", strErr = "";
     FileInfo myFile = new FileInfo(NameFile);
     // The extension chooses the language, compared without case: ".js" means JScript, ".vbs" means
     // VBScript; any other extension is refused before the file's existence is checked.
@@ -89,15 +89,15 @@ public class Script
       strErr = "Error! Invalide file name: "+NameFile;
       throw new Exception(strErr);
     }
-    if(myFile.Extension.ToUpper() == ".JS") buffer = "JScript";
-    else if(myFile.Extension.ToUpper() == ".VBS") buffer = "VBScript";
+    if(myFile.Extension.ToUpper() == ".JS") language = "JScript";
+    else if(myFile.Extension.ToUpper() == ".VBS") language = "VBScript";
 
     if(!myFile.Exists) {
       strErr = "Error! Not exist file name: "+NameFile;
       throw new Exception(strErr);
     }
     lpszScript = LoadFile(NameFile);
-    Ini(buffer, lpszScript);
+    Ini(language, lpszScript);
   }
 
 /*  Метод Script.Run()
@@ -156,28 +156,24 @@ public class Script
               // and bool cases use CopyTo, which needs each element to already be that exact type.
               arr_dbl[i] = System.Convert.ToDouble(Buffer[i]);
             }
-            Result = null;
             Result = arr_dbl;
           break;
           
           case "array of int":
             arr_int = new int[Buffer.Count];
             Buffer.CopyTo(arr_int);
-            Result = null;
             Result = arr_int;
           break;
           
           case "array of string":
             arr_str = new string[Buffer.Count];
             Buffer.CopyTo(arr_str);
-            Result = null;
             Result = arr_str;
           break;
           
           case "array of bool":
             arr_bool = new bool[Buffer.Count];
             Buffer.CopyTo(arr_bool);
-            Result = null;
             Result = arr_bool;
           break;
 
