@@ -17,7 +17,7 @@ namespace Alfa
             int Res = 0;
             string sLogName = "";
             string pathIn = "";
-            string sError = "";
+            string sExtension = "";
             string sCryptKey = "CHANGEME";
 
             Scanner Scan = null;
@@ -45,8 +45,8 @@ namespace Alfa
             }
 
             FileInfo Fi = new FileInfo(args[0]);
-            sError = Fi.Extension.ToUpper();
-            switch (sError)
+            sExtension = Fi.Extension.ToUpper();
+            switch (sExtension)
             {
                 case ".ALF" : TypeFile = TypeFileSource.Win1251;	break;
                 case ".ALFA" : TypeFile = TypeFileSource.UTF8;		break;
