@@ -173,7 +173,7 @@ namespace CYRENOR
     {
       Ini();
       // Any interval below 50 ms, zero and negatives included, falls back to 250 ms.
-      if( IntervalWait <= 0 || IntervalWait < 50 ) IntervalWait = 250;
+      if( IntervalWait < 50 ) IntervalWait = 250;
       Interval = IntervalWait;
     }
 

@@ -39,7 +39,7 @@ namespace TableSymb
 				case TypeVarValue.ProcArr :		Obj = new string[Value];		break;
 				case TypeVarValue.FuncArr :		Obj = new string[Value];		break;
 				case TypeVarValue.Real :		Obj = (double)0;				break;
-				case TypeVarValue.Int :			Obj = (int)0;					break;
+				case TypeVarValue.Int :			Obj = 0;						break;
 				case TypeVarValue.Str :			Obj = "";						break;
 				case TypeVarValue.Bool :		Obj = false;					break;
 				case TypeVarValue.File :		Obj = new ObjFile();			break;
@@ -61,7 +61,7 @@ namespace TableSymb
 			switch ( ValType)
 			{
 				case TypeVarValue.Real :		Obj = (double)0;	break;
-				case TypeVarValue.Int :			Obj = (int)0;		break;
+				case TypeVarValue.Int :			Obj = 0;			break;
 				case TypeVarValue.Str :			Obj = "";			break;
 				case TypeVarValue.Bool :		Obj = false;		break;
 				default :						Obj = null;			break;
