@@ -830,8 +830,8 @@ namespace Alfa
             switch ((Fn)f.ID)
             {
                 case Fn.Out:
+                    OutLog(Text(Par[0]), false);        // в журнале раньше, чем на консоли
                     Console.WriteLine(Text(Par[0]));
-                    OutLog(Text(Par[0]), false);
                     break;
                 case Fn.OutLog:
                     OutLog((string)Par[0].Obj, (bool)Par[1].Obj);
