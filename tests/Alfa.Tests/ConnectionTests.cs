@@ -67,7 +67,7 @@ namespace Alfa.Tests
                 {
                     p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
-                    string sMail = Smtp.Text;
+                    string sMail = Smtp.Text("END MESSAGE");
                     Assert.Contains("Subject: Report", sMail);
                     Assert.Contains("Body line", sMail);
                     Assert.Contains(System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("attached text")), sMail);

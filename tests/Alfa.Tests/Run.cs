@@ -88,7 +88,13 @@ namespace Alfa.Tests
                 return n;
             }
 
-            public string Text { get { Thread.Sleep(300); lock (Output) return Output.ToString(); } }
+            // Вывод сервера, как только в нем есть sEnd (не дольше 10 с)
+            public string Text(string sEnd)
+            {
+                for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                    lock (Output) if (Output.ToString().Contains(sEnd)) break;
+                lock (Output) return Output.ToString();
+            }
 
             public void Dispose() { Proc.Kill(true); Proc.WaitForExit(); }
         }
