@@ -28,9 +28,8 @@ public class Mail
     int n=0;
     MailAddress AFrom, ATo;
 
-    NetworkCredential Credent = new NetworkCredential( User, Password );
     Client = new SmtpClient( Host, Port );
-    Client.Credentials = Credent;
+    Client.Credentials = new NetworkCredential( User, Password );
     
     // The text after the first comma is the display name, encoded with code page 20866; without a
     // comma the whole text is taken as the address.

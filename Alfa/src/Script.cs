@@ -81,20 +81,18 @@ public class Script
 // из файла (.js или .vbs)
   public Script(string NameFile)
   {
-    string language = "", lpszScript = "", strErr = "";
+    string language = "", lpszScript = "";
     FileInfo myFile = new FileInfo(NameFile);
     // The extension chooses the language, compared without case: ".js" means JScript, ".vbs" means
     // VBScript; any other extension is refused before the file's existence is checked.
     if(myFile.Extension.ToUpper() != ".JS" && myFile.Extension.ToUpper() != ".VBS") {
-      strErr = "Error! Invalide file name: "+NameFile;
-      throw new Exception(strErr);
+      throw new Exception("Error! Invalide file name: "+NameFile);
     }
     if(myFile.Extension.ToUpper() == ".JS") language = "JScript";
     else if(myFile.Extension.ToUpper() == ".VBS") language = "VBScript";
 
     if(!myFile.Exists) {
-      strErr = "Error! Not exist file name: "+NameFile;
-      throw new Exception(strErr);
+      throw new Exception("Error! Not exist file name: "+NameFile);
     }
     lpszScript = LoadFile(NameFile);
     Ini(language, lpszScript);
